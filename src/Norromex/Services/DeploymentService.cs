@@ -410,16 +410,7 @@ public sealed partial class DeploymentService
 
         // All approvals (pending and completed) with their steps in as few queries as possible -
         // the approver is part of the cached stage entry.
-        Dictionary<string, Approval> approvals = new(StringComparer.OrdinalIgnoreCase);
-        foreach (string[] chunk in approvalIdsPerStage.Values.SelectMany(ids => ids).Distinct().Chunk(BatchSize))
-        {
-            string url = ApiBase + "/pipelines/approvals?approvalIds=" + string.Join(",", chunk) + "&$expand=steps&api-version=7.1";
-            (ApiList<Approval> page, _) = await client.GetAsync<ApiList<Approval>>(url, ct);
-            foreach (Approval approval in page.Value)
-            {
-                approvals[approval.Id] = approval;
-            }
-        }
+        Dictionary<string, Approval> approvals = await LoadApprovalsAsync(approvalIdsPerStage.Values.SelectMany(ids => ids), ct);
         foreach ((string key, List<string> approvalIds) in approvalIdsPerStage)
         {
             // The approver is the actual approver of the most recently modified approved step

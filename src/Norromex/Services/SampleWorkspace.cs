@@ -33,7 +33,7 @@ public static class SampleWorkspace
             Application = name,
             PipelineUrl = "https://dev.azure.com/",
             LatestRun = Run(420 + i, i == 2 ? StageStatus.Busy : StageStatus.Done,
-                          ["individualCI", "pullRequest", "manual", "schedule", "batchedCI"][i]),
+                          new[] { "individualCI", "pullRequest", "manual", "schedule", "batchedCI" }[i]),
             RecentRuns = Enumerable.Range(0, 5).Select(n => Run(415 + n + i,
                 n == 1 && i == 1 ? StageStatus.Failed : StageStatus.Done)).ToList(),
             Cells = config.SelectedEnvironments.Select((env, column) => column == 2 && name == "Infrastructure checks"
