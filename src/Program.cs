@@ -21,6 +21,11 @@ internal static async Task<int> Main(string[] args)
                 Overview.Print(Console.Out, organization + "/" + project, config.Environments, rows);
                 return 0;
             });
+        case "approvals" when args.Length == 2 && SplitPath(args[1]) is [var organization, var project, var environment, .. var pipeline]:
+            return await RunAsync((pat, ct) => ApprovalsAsync(pat, organization, project, environment, string.Join("/", pipeline), ct));
+        case "approve" when args.Length >= 3 && Regex.IsMatch(args[1], "\\A[A-Za-z0-9][A-Za-z0-9-]*\\z")
+                && int.TryParse(args[2], out var buildId) && buildId > 0 && ApproveOptions(args[3..]) is var (stage, cancelPrevious):
+            return await RunAsync((pat, ct) => ApproveAsync(pat, args[1], buildId, stage, cancelPrevious, ct));
         case "deployments":
             return await DeploymentHistory.RunAsync(args, UsageText);
         default:
@@ -86,6 +91,86 @@ private static async Task<int> RunAsync(Func<string, CancellationToken, Task<int
         Console.CancelKeyPress -= cancel;
     }
     return 1;
+}
+
+/// <summary>
+/// Prints the builds waiting for approval in one environment, of one pipeline when
+/// <paramref name="pipeline" /> names its path, e.g. "Team/Api/Deploy".
+/// </summary>
+private static async Task<int> ApprovalsAsync(string pat, string organization, string project, string environmentName, string pipeline, CancellationToken ct)
+{
+    using var client = AzureDevOpsClient.WithPat(organization, pat);
+    var discovery = new DiscoveryService(client);
+    var environment = (await discovery.EnvironmentsAsync(project, ct)).FirstOrDefault(item => string.Equals(item.Name, environmentName, StringComparison.OrdinalIgnoreCase));
+    if (environment == null)
+    {
+        Console.Error.WriteLine($"Environment \"{environmentName}\" was not found in {organization}/{project}.");
+        return 1;
+    }
+    var config = new DashboardConfig { Organization = organization, Project = project, SelectedEnvironments = [new() { Id = environment.Id, Name = environment.Name }] };
+    if (pipeline != "")
+    {
+        var definition = (await discovery.PipelinesAsync(project, ct)).FirstOrDefault(item => string.Equals(item.DisplayName, pipeline, StringComparison.OrdinalIgnoreCase));
+        if (definition == null)
+        {
+            Console.Error.WriteLine($"Pipeline \"{pipeline}\" was not found in {organization}/{project}.");
+            return 1;
+        }
+        config.PipelineIds[pipeline] = definition.Id;
+        config.Layout = [new() { Applications = [pipeline] }];
+    }
+    var rows = await new DeploymentService(client, config).LoadAsync(new ErrorProgress(), ct);
+    Overview.PrintApprovals(Console.Out, environment.Name, rows.SelectMany(row => row.PendingApprovals).Where(item => item.Cell.EnvironmentName == environment.Name).ToList());
+    return 0;
+}
+
+/// <summary>The options of approve, in any order; null for anything else.</summary>
+private static (string? Stage, bool CancelPrevious)? ApproveOptions(string[] options)
+{
+    string? stage = null;
+    var cancelPrevious = false;
+    for (var index = 0; index < options.Length; index++)
+    {
+        if (options[index] == "--cancel-previous" && !cancelPrevious) cancelPrevious = true;
+        else if (options[index] == "--stage" && stage == null && index + 1 < options.Length && !string.IsNullOrWhiteSpace(options[index + 1])) stage = options[++index];
+        else return null;
+    }
+    return (stage, cancelPrevious);
+}
+
+/// <summary>
+/// Approves the build where it waits, at <paramref name="stage" /> when given, and with
+/// <paramref name="cancelPrevious" /> cancels the older runs of its pipeline waiting at the same gate.
+/// </summary>
+private static async Task<int> ApproveAsync(string pat, string organization, int buildId, string? stage, bool cancelPrevious, CancellationToken ct)
+{
+    using var client = AzureDevOpsClient.WithPat(organization, pat);
+    var project = await FindBuildProjectAsync(client, new DiscoveryService(client), buildId, ct);
+    if (project == null)
+    {
+        Console.Error.WriteLine($"Build {buildId} was not found in any project of {organization}.");
+        return 1;
+    }
+    var (build, _) = await client.GetAsync<Build>($"{client.BaseUrl}/{Uri.EscapeDataString(project)}/_apis/build/builds/{buildId}?api-version=7.1", ct);
+    var config = await AllEnvironmentsAsync(client, organization, project, ct);
+    config.PipelineIds[build.Definition!.Name] = build.Definition.Id;
+    config.Layout = [new() { Applications = [build.Definition.Name] }];
+    var targets = (await new DeploymentService(client, config).LoadAsync(new ErrorProgress(), ct)).Single().PendingApprovals.Select(item => item.Target!).ToList();
+    var waiting = targets.Where(target => target.BuildId == buildId && (stage == null || string.Equals(target.Stage, stage, StringComparison.OrdinalIgnoreCase))).ToList();
+    if (waiting.Count == 0)
+    {
+        Console.Error.WriteLine($"Build {buildId} is not waiting for approval{(stage == null ? "" : " at stage " + stage)}.");
+        return 1;
+    }
+    if (waiting.Count > 1)
+    {
+        Console.Error.WriteLine($"Build {buildId} is waiting for approval at several stages: {string.Join(", ", waiting.Select(target => target.Stage))}. Choose one with --stage.");
+        return 2;
+    }
+    var cancelled = await new PipelineApprovalService(client, project).ApproveAsync(waiting[0], cancelPrevious ? targets : [], ct);
+    Console.WriteLine($"Approved build {buildId} at stage {waiting[0].Stage}.");
+    if (cancelled.Count > 0) Console.WriteLine("Cancelled older runs: " + string.Join(", ", cancelled) + ".");
+    return 0;
 }
 
 /// <summary>A workspace of the project with all its environments selected.</summary>

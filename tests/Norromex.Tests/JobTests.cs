@@ -51,4 +51,38 @@ public class JobTests
         Assert.Contains("rejected the PAT", error);
         Assert.Equal(2, (await Cli.RunAsync(["deployments", "sample-org", "Web Shop", "0"])).Exit);
     }
+
+    [Fact]
+    public async Task Approvals_lists_the_builds_waiting_in_an_environment_newest_first()
+    {
+        await using var stub = await Stub.StartAsync();
+        var (exit, output, _) = await Cli.RunAsync(["approvals", "sample-org/Web Shop/production"]);
+        Assert.Equal(0, exit);
+        var lines = output.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal("Waiting approvals | production", lines[0]);
+        Assert.Equal(["104", "103"], lines[2..].Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries)[0]));
+
+        (exit, output, _) = await Cli.RunAsync(["approvals", "sample-org/Web Shop/production/Shop/Storefront"]);
+        Assert.Equal(0, exit);
+        Assert.Contains("104       ", output);
+        Assert.Contains("103       ", output);
+        Assert.Equal("No mapped builds waiting for approval in development.", (await Cli.RunAsync(["approvals", "sample-org/Web Shop/development"])).Output.Trim());
+        Assert.Equal((1, "", "Environment \"prod\" was not found in sample-org/Web Shop."), Trimmed(await Cli.RunAsync(["approvals", "sample-org/Web Shop/prod"])));
+        Assert.Equal(2, (await Cli.RunAsync(["approvals", "sample-org/Web Shop"])).Exit);
+    }
+
+    [Fact]
+    public async Task Approve_approves_a_build_and_cancels_the_older_one_waiting_at_the_same_gate()
+    {
+        await using var stub = await Stub.StartAsync();
+        var (exit, output, _) = await Cli.RunAsync(["approve", "sample-org", "104", "--cancel-previous"]);
+        Assert.Equal((0, "Approved build 104 at stage DeployProd.\nCancelled older runs: 103."), (exit, output.Trim()));
+
+        Assert.Contains("No mapped builds waiting", (await Cli.RunAsync(["approvals", "sample-org/Web Shop/production"])).Output);
+        Assert.Equal((1, "", "Build 104 is not waiting for approval."), Trimmed(await Cli.RunAsync(["approve", "sample-org", "104"])));
+        Assert.Equal(2, (await Cli.RunAsync(["approve", "sample-org", "104", "--stage"])).Exit);
+    }
+
+    private static (int, string, string) Trimmed((int Exit, string Output, string Error) run)
+        => (run.Exit, run.Output.Trim(), run.Error.Split('\n', StringSplitOptions.RemoveEmptyEntries).Last().Trim());
 }

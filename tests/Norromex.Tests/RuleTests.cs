@@ -133,4 +133,54 @@ public class RuleTests
         Assert.Equal("main #4 > main #5 waiting for approval, #6 awaiting approval (+1 more)", Overview.CellSummary(waiting));
         Assert.Equal("-", Overview.CellSummary(new EnvCell { EnvironmentName = "production" }));
     }
+
+    private static ApprovalTarget Target(int buildId, int minutes, string branch = "refs/heads/main", string stage = "DeployProd", string environment = "production", int definitionId = 10)
+        => new(buildId, definitionId, branch, Noon.AddMinutes(minutes), stage, environment, ["a-" + buildId]);
+
+    [Fact]
+    public void Older_takes_earlier_runs_of_the_same_pipeline_branch_stage_and_environment()
+    {
+        var selected = Target(5, 0);
+        ApprovalTarget[] candidates =
+        [
+            Target(3, -20), Target(4, -10), Target(4, -10), Target(6, 10), Target(5, -5),
+            Target(7, -30, branch: "refs/heads/other"), Target(8, -30, stage: "DeployStaging"),
+            Target(9, -30, environment: "staging"), Target(10, -30, definitionId: 11), Target(11, 0) with { QueuedAt = DateTimeOffset.MinValue }
+        ];
+        Assert.Equal([3, 4], PipelineApprovalService.Older(selected, candidates).Select(target => target.BuildId));
+    }
+
+    [Fact]
+    public async Task Approve_cancels_nothing_unless_every_approval_reads_approved()
+    {
+        var cancelled = false;
+        await using var fake = await Stub.FakeAsync(app =>
+        {
+            app.MapGet("/org/Web Shop/_apis/build/builds/{id:int}", (int id) => Results.Json(new
+            {
+                id, status = "inProgress", sourceBranch = "refs/heads/main", queueTime = Noon.AddMinutes(id == 5 ? 0 : -10), definition = new { id = 10, name = "Storefront" }
+            }));
+            app.MapGet("/org/Web Shop/_apis/pipelines/approvals", (string approvalIds) => Results.Json(new { value = new[] { new { id = approvalIds, status = "pending" } } }));
+            app.MapPatch("/org/Web Shop/_apis/pipelines/approvals", () => Results.Json(new { value = new[] { new { id = "a-5", status = "pending" } } }));
+            app.MapPatch("/org/Web Shop/_apis/build/builds/{id:int}", () => { cancelled = true; return Results.Json(new { id = 4 }); });
+        });
+        using var client = AzureDevOpsClient.WithPat("org", Stub.Pat);
+        var exception = await Assert.ThrowsAsync<InvalidOperationException>(() => new PipelineApprovalService(client, "Web Shop").ApproveAsync(Target(5, 0), [Target(4, -10)]));
+        Assert.StartsWith("Approval submitted, but Azure DevOps still requires approval", exception.Message);
+        Assert.False(cancelled);
+    }
+
+    [Fact]
+    public async Task Approve_refuses_a_run_that_changed_since_it_was_shown()
+    {
+        await using var stub = await Stub.StartAsync();
+        using var client = AzureDevOpsClient.WithPat("sample-org", Stub.Pat);
+        var (build, _) = await client.GetAsync<Build>(client.BaseUrl + "/Web Shop/_apis/build/builds/104");
+        var shown = new ApprovalTarget(104, 10, "refs/heads/main", build.QueueTime!.Value.AddMinutes(-1), "DeployProd", "production", ["a-104"]);
+
+        var service = new PipelineApprovalService(client, "Web Shop");
+        var exception = await Assert.ThrowsAsync<InvalidOperationException>(() => service.ApproveAsync(shown, []));
+        Assert.Equal("This approval changed. Refresh and select the build again.", exception.Message);
+        Assert.Empty(await service.ApproveAsync(shown with { QueuedAt = build.QueueTime.Value }, []));
+    }
 }
