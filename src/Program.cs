@@ -12,6 +12,18 @@ internal static async Task<int> Main(string[] args)
 {
     switch (args.FirstOrDefault())
     {
+        case null:
+            return await RunAsync(async (pat, ct) => (Dashboard.SavedWorkspace() ?? await Dashboard.SetupAsync(pat, ct)) is { } workspace
+                ? await Dashboard.RunAsync(workspace, config => LoadAsync(pat, config, ct), () => Dashboard.SetupAsync(pat, ct))
+                : 0);
+        case "--sample" when args.Length == 1:
+            return await Dashboard.RunAsync(SampleWorkspace.Configuration(), config => Task.FromResult(SampleWorkspace.Rows(config)));
+        case "watch" when args.Length == 2 && SplitPath(args[1]) is [var organization, var project]:
+            return await RunAsync(async (pat, ct) =>
+            {
+                using var client = AzureDevOpsClient.WithPat(organization, pat);
+                return await Dashboard.RunAsync(await AllEnvironmentsAsync(client, organization, project, ct), config => LoadAsync(pat, config, ct));
+            });
         case "overview" when args.Length == 2 && SplitPath(args[1]) is [var organization, var project]:
             return await RunAsync(async (pat, ct) =>
             {
@@ -180,6 +192,13 @@ private static async Task<DashboardConfig> AllEnvironmentsAsync(AzureDevOpsClien
     Project = project,
     SelectedEnvironments = (await new DiscoveryService(client).EnvironmentsAsync(project, ct)).Select(environment => new EnvironmentSelection { Id = environment.Id, Name = environment.Name }).ToList()
 };
+
+/// <summary>The workspace's rows through a new client and DeploymentService, so timelines are read afresh.</summary>
+private static async Task<List<DashboardRow>> LoadAsync(string pat, DashboardConfig config, CancellationToken ct)
+{
+    using var client = AzureDevOpsClient.WithPat(config.Organization, pat);
+    return await new DeploymentService(client, config).LoadAsync(new ErrorProgress(), ct);
+}
 
 /// <summary>Writes progress to standard error as it is reported.</summary>
 private sealed class ErrorProgress : IProgress<string>

@@ -83,6 +83,53 @@ public class JobTests
         Assert.Equal(2, (await Cli.RunAsync(["approve", "sample-org", "104", "--stage"])).Exit);
     }
 
+    [Fact]
+    public async Task Sample_dashboard_shows_details_filters_refreshes_and_ends_on_q()
+    {
+        var (exit, output, _) = await Cli.RunAsync(["--sample"], "2\nf pay\nr\nx\nq\n");
+
+        Assert.Equal(0, exit);
+        var screens = output.Split("Norromex overview | Norromex · Sample data");
+        Assert.Equal(4, screens.Length);
+        Assert.Contains("Customer experience\n   1. Storefront: #1.4.420 success\n   2. Identity API", screens[1]);
+        Assert.Matches(@"Platform services\n   3\. Payments: #1\.4\.422 running \[0[67]:\d\d\]", screens[1]);
+        Assert.Contains("    Pre-production: failed\n    Last successful: release/1.4 #1.4.18", screens[1]);
+        Assert.Contains("   1. Payments", screens[2]);
+        Assert.DoesNotContain("Storefront", screens[2] + screens[3]);
+        Assert.EndsWith("or q to quit.\nType a pipeline number for its details, f TEXT to filter pipelines, f to show all, r to refresh or q to quit.\n", screens[3]);
+    }
+
+    [Fact]
+    public async Task Watch_shows_the_latest_runs_and_loads_them_again_on_r()
+    {
+        await using var stub = await Stub.StartAsync();
+        var (exit, output, _) = await Cli.RunAsync(["watch", "sample-org/Web Shop"], "1\nr\n");
+
+        Assert.Equal(0, exit);
+        var screens = output.Split("Norromex overview | sample-org/Web Shop");
+        Assert.Equal(3, screens.Length);
+        Assert.Matches(@"1\. Checkout API: #2\.0\.203 running / busy \[\d\d:\d\d\]", screens[2]);
+        Assert.Contains("3. Storefront: #20261201.2 running / busy", screens[2]);
+        Assert.Contains("  development\n    main #2.0.203\n    development: busy", screens[1]);
+        Assert.Equal(2, (await Cli.RunAsync(["watch", "sample-org"])).Exit);
+    }
+
+    [Fact]
+    public async Task First_start_runs_the_setup_and_the_next_opens_the_saved_workspace()
+    {
+        await using var stub = await Stub.StartAsync();
+        var (exit, output, _) = await Cli.RunAsync([], "\n1\n2\n3\n\nq\n");
+
+        Assert.Equal(0, exit);
+        Assert.Contains("Number: Type one number from the list.\nNumber: Project:", output);
+        Assert.Contains("  PIPELINE      production\n", output);
+        Assert.Contains("Pipelines\n   1. Checkout API: #2.0.203", output);
+
+        (exit, output, _) = await Cli.RunAsync([], "q\n");
+        Assert.Equal(0, exit);
+        Assert.StartsWith("\nNorromex overview | sample-org/Web Shop\n  PIPELINE      production\n", output);
+    }
+
     private static (int, string, string) Trimmed((int Exit, string Output, string Error) run)
         => (run.Exit, run.Output.Trim(), run.Error.Split('\n', StringSplitOptions.RemoveEmptyEntries).Last().Trim());
 }

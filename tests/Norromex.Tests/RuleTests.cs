@@ -67,6 +67,22 @@ public class RuleTests
         Assert.Equal("20261129.1", rows.Single(row => row.Application == "Storefront").Cells.Single().BuildNumber);
     }
 
+    [Fact]
+    public async Task Each_row_gets_the_latest_run_of_its_definition_with_an_estimate_while_it_runs()
+    {
+        await using var stub = await Stub.StartAsync();
+        using var client = AzureDevOpsClient.WithPat("sample-org", Stub.Pat);
+        var config = new DashboardConfig { Organization = "sample-org", Project = "Web Shop", SelectedEnvironments = [new() { Id = 1, Name = "development" }] };
+        var rows = await new DeploymentService(client, config, useCache: false).LoadAsync(new SyncProgress([]));
+        var (running, _) = await client.GetAsync<Build>(client.BaseUrl + "/Web Shop/_apis/build/builds/203");
+
+        var checkout = rows.Single(row => row.Application == "Checkout API").LatestRun!;
+        Assert.Equal("2.0.203", checkout.BuildNumber);
+        Assert.Equal(running.StartTime!.Value.AddMinutes(22), checkout.EstimatedFinish);
+        var storefront = rows.Single(row => row.Application == "Storefront").LatestRun!;
+        Assert.Equal(("20261201.2", null), (storefront.BuildNumber, storefront.EstimatedFinish));
+    }
+
     private sealed class SyncProgress(List<string> lines) : IProgress<string>
     {
         public void Report(string value) => lines.Add(value);

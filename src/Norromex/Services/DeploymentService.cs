@@ -491,7 +491,7 @@ public sealed partial class DeploymentService
 
             // The environment whose stages are running, via the configured stage mapping.
             string? busyOn = config.Environments.FirstOrDefault(env => GetStageStatus(timeline, config.Stages.GetValueOrDefault(env) ?? new List<string>()) == StageStatus.Busy);
-            result[build.Id] = CreateRun(build, busyOn);
+            result[build.Definition!.Id] = CreateRun(build, busyOn, BuildEta.Estimate(build, builds));
         });
 
         return (new Dictionary<int, LatestRun>(result), recentRuns);
