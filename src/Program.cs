@@ -35,7 +35,7 @@ internal static async Task<int> Main(string[] args)
             });
         case "approvals" when args.Length == 2 && SplitPath(args[1]) is [var organization, var project, var environment, .. var pipeline]:
             return await RunAsync((pat, ct) => ApprovalsAsync(pat, organization, project, environment, string.Join("/", pipeline), ct));
-        case "approve" when args.Length >= 3 && Regex.IsMatch(args[1], "\\A[A-Za-z0-9][A-Za-z0-9-]*\\z")
+        case "approve" when args.Length >= 3 && ValidOrganization(args[1])
                 && int.TryParse(args[2], out var buildId) && buildId > 0 && ApproveOptions(args[3..]) is var (stage, cancelPrevious):
             return await RunAsync((pat, ct) => ApproveAsync(pat, args[1], buildId, stage, cancelPrevious, ct));
         case "deployments":
@@ -53,8 +53,11 @@ private static string[]? SplitPath(string path)
 {
     var parts = path.Split('/');
     return parts.Length >= 2 && parts.All(part => !string.IsNullOrWhiteSpace(part))
-        && Regex.IsMatch(parts[0], "\\A[A-Za-z0-9][A-Za-z0-9-]*\\z") && parts[1] is not ("." or "..") ? parts : null;
+        && ValidOrganization(parts[0]) && parts[1] is not ("." or "..") ? parts : null;
 }
+
+/// <summary>Starts with a letter or digit and holds only letters, digits and hyphens, as DeploymentHistory checks.</summary>
+private static bool ValidOrganization(string organization) => Regex.IsMatch(organization, "\\A[A-Za-z0-9][A-Za-z0-9-]*\\z");
 
 /// <summary>
 /// Runs a command with the PAT from NORROMEX_PAT. Errors end with a one-line message and exit 1,
