@@ -37,6 +37,8 @@ public class RuleTests
         Assert.Empty(DeploymentCache.Load("org", "Other").Environments);
 
         var path = Directory.GetFiles(DashboardConfig.UserDataFolder, "cache-*.json").Single();
+        File.WriteAllText(path, File.ReadAllText(path).Replace("\"Storefront\":10", "\"Storefront\":10,\"STOREFRONT\":10"));
+        Assert.Equal(10, DeploymentCache.Load("org", "Web Shop").DefinitionIds["storefront"]);
         File.WriteAllText(path, "{ not json");
         Assert.Empty(DeploymentCache.Load("org", "Web Shop").Environments);
     }
@@ -79,8 +81,10 @@ public class RuleTests
         var checkout = rows.Single(row => row.Application == "Checkout API").LatestRun!;
         Assert.Equal("2.0.203", checkout.BuildNumber);
         Assert.Equal(running.StartTime!.Value.AddMinutes(22), checkout.EstimatedFinish);
-        var storefront = rows.Single(row => row.Application == "Storefront").LatestRun!;
-        Assert.Equal(("20261201.2", null), (storefront.BuildNumber, storefront.EstimatedFinish));
+        var storefront = rows.Single(row => row.Application == "Storefront");
+        Assert.Equal(("20261201.2", null), (storefront.LatestRun!.BuildNumber, storefront.LatestRun.EstimatedFinish));
+        // Build 101 ended partially succeeded.
+        Assert.Equal(("20261127.1", "success"), (storefront.RecentRuns[0].BuildNumber, storefront.RecentRuns[0].BusyOn));
     }
 
     private sealed class SyncProgress(List<string> lines) : IProgress<string>

@@ -58,9 +58,10 @@ public sealed class DeploymentCache
                     && string.Equals(cached.Project, project, StringComparison.OrdinalIgnoreCase))
                 {
                     // JSON object keys are case-sensitive, so the same definition name can
-                    // arrive under several casings; lookups by name are case-insensitive.
-                    cached.DefinitionIds = new Dictionary<string, int>(
-                        cached.DefinitionIds, StringComparer.OrdinalIgnoreCase);
+                    // arrive under several casings; lookups by name are case-insensitive, so the
+                    // first casing is kept.
+                    cached.DefinitionIds = cached.DefinitionIds.DistinctBy(pair => pair.Key, StringComparer.OrdinalIgnoreCase)
+                        .ToDictionary(StringComparer.OrdinalIgnoreCase);
                     return cached;
                 }
             }

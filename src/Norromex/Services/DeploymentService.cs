@@ -597,7 +597,7 @@ public sealed partial class DeploymentService
     /// </summary>
     private static StageStatus StatusFromResult(string? result) => result?.ToLowerInvariant() switch
     {
-        "succeeded" or "succeededwithissues" => StageStatus.Done,
+        "succeeded" or "succeededwithissues" or "partiallysucceeded" => StageStatus.Done,
         "failed" => StageStatus.Failed,
         "canceled" or "abandoned" => StageStatus.Cancelled,
         _ => StageStatus.NotStarted
