@@ -23,9 +23,9 @@ internal static class DeploymentHistory
             Console.Error.WriteLine(usage);
             return 2;
         }
-        var organizationUrl = args[1];
-        var token = Environment.GetEnvironmentVariable("NORROMEX_PAT");
-        if (string.IsNullOrWhiteSpace(token))
+        var organization = args[1];
+        var pat = Environment.GetEnvironmentVariable("NORROMEX_PAT");
+        if (string.IsNullOrWhiteSpace(pat))
         {
             Console.Error.WriteLine("Set NORROMEX_PAT in this process environment to an Azure DevOps PAT with access to the project.");
             return 2;
@@ -36,17 +36,17 @@ internal static class DeploymentHistory
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; cancellation.Cancel(); };
         try
         {
-            using var client = AzureDevOpsClient.WithPat(organizationUrl, token);
+            using var client = AzureDevOpsClient.WithPat(organization, pat);
             var endpoint = $"{client.BaseUrl}/{Uri.EscapeDataString(args[2])}/_apis/pipelines/environments/{environmentId}/environmentdeploymentrecords";
             var records = new List<JsonElement>();
             // Continuation tokens already used. A token that comes back a second time would page
             // forever, so it is treated as a malformed response.
             var seen = new HashSet<string>(StringComparer.Ordinal);
-            string? token2 = null;
+            string? continuationToken = null;
             do
             {
                 var requestUrl = endpoint + "?top=100&api-version=7.2-preview.1";
-                if (token2 != null) requestUrl += "&continuationToken=" + Uri.EscapeDataString(token2);
+                if (continuationToken != null) requestUrl += "&continuationToken=" + Uri.EscapeDataString(continuationToken);
                 var page = await client.GetAsync<JsonElement>(requestUrl, cancellation.Token);
                 // Each page must be a JSON object with a "value" array, otherwise it is reported
                 // as an unexpected response.
@@ -55,9 +55,9 @@ internal static class DeploymentHistory
                     || value.ValueKind != JsonValueKind.Array) throw new JsonException();
                 records.AddRange(value.EnumerateArray());
                 // An empty continuation token ends paging just like a missing one.
-                token2 = string.IsNullOrEmpty(page.Item2) ? null : page.Item2;
-                if (token2 != null && !seen.Add(token2)) throw new JsonException();
-            } while (token2 != null);
+                continuationToken = string.IsNullOrEmpty(page.Item2) ? null : page.Item2;
+                if (continuationToken != null && !seen.Add(continuationToken)) throw new JsonException();
+            } while (continuationToken != null);
             // All pages are written as one JSON array only after the last page arrives. A failure
             // partway prints nothing to standard output.
             Console.WriteLine(JsonSerializer.Serialize(records));

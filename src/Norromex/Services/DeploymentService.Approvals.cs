@@ -24,19 +24,19 @@ public sealed partial class DeploymentService
         List<Build> running = new();
         foreach (int[] chunk in applications.Keys.Chunk(BatchSize))
         {
-            string? url = null;
+            string? continuationToken = null;
             do
             {
                 string pageUrl = ApiBase + "/build/builds?definitions=" + string.Join(",", chunk) + "&statusFilter=inProgress&api-version=7.1";
-                if (url != null)
+                if (continuationToken != null)
                 {
-                    pageUrl += "&continuationToken=" + Uri.EscapeDataString(url);
+                    pageUrl += "&continuationToken=" + Uri.EscapeDataString(continuationToken);
                 }
-                (ApiList<Build> page, url) = await client.GetAsync<ApiList<Build>>(pageUrl, ct);
+                (ApiList<Build> page, continuationToken) = await client.GetAsync<ApiList<Build>>(pageUrl, ct);
                 running.AddRange(page.Value.Where(b => b.Definition != null && applications.ContainsKey(b.Definition.Id)));
-                url = page.Value.Count == 0 ? null : url;
+                continuationToken = page.Value.Count == 0 ? null : continuationToken;
             }
-            while (url != null);
+            while (continuationToken != null);
         }
         running = running.DistinctBy(b => b.Id).ToList();
         await LoadBuildTitlesAsync(running, ct);

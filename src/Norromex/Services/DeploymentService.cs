@@ -201,7 +201,7 @@ public sealed partial class DeploymentService
             // later than that, the cutoff wins, so nothing older than the window is read again.
             DateTimeOffset stopBefore = fullScan ? cutoff : Max(cutoff, envCache.LastSyncedAt - SyncOverlap);
 
-            string? url = null;
+            string? continuationToken = null;
             int scannedForEnvironment = 0;
             bool done = false;
             do
@@ -210,11 +210,11 @@ public sealed partial class DeploymentService
                 string providerSegment = client.UsesPat ? "pipelines" : "distributedtask";
                 string apiVersion = client.UsesPat ? "7.2-preview.1" : "7.1";
                 string pageUrl = $"{ApiBase}/{providerSegment}/environments/{environmentId}/environmentdeploymentrecords?top=100&api-version={apiVersion}";
-                if (url != null)
+                if (continuationToken != null)
                 {
-                    pageUrl += $"&continuationToken={Uri.EscapeDataString(url)}";
+                    pageUrl += $"&continuationToken={Uri.EscapeDataString(continuationToken)}";
                 }
-                (ApiList<EnvironmentDeploymentRecord> page, string? continuationToken) = await client.GetAsync<ApiList<EnvironmentDeploymentRecord>>(pageUrl, ct);
+                (ApiList<EnvironmentDeploymentRecord> page, continuationToken) = await client.GetAsync<ApiList<EnvironmentDeploymentRecord>>(pageUrl, ct);
                 foreach (EnvironmentDeploymentRecord record in page.Value)
                 {
                     // Records come newest first, so the first one older than stopBefore ends this
@@ -230,13 +230,12 @@ public sealed partial class DeploymentService
                 scanned += page.Value.Count;
                 scannedForEnvironment += page.Value.Count;
                 progress.Report(fullScan ? $"Building local history (first run): {scanned} records..." : $"Fetching new deployments: {scanned} records...");
-                url = continuationToken;
                 // An empty page ends the loop even when the server still returns a continuation
                 // token.
                 done |= page.Value.Count == 0;
             }
             // Upper limit of records per environment to avoid accidental long runtimes
-            while (!done && url != null && scannedForEnvironment < config.MaxDeploymentRecords);
+            while (!done && continuationToken != null && scannedForEnvironment < config.MaxDeploymentRecords);
             // This is the time taken before the first page was requested. Records that arrive
             // during the scan therefore fall after LastSyncedAt and are read on the next run.
             envCache.LastSyncedAt = syncStart;
@@ -459,20 +458,20 @@ public sealed partial class DeploymentService
         List<Build> builds = new();
         foreach (int[] chunk in definitionIds.Chunk(BatchSize))
         {
-            string? url = null;
+            string? continuationToken = null;
             do
             {
                 string pageUrl = ApiBase + "/build/builds?definitions=" + string.Join(",", chunk) + "&maxBuildsPerDefinition=5&queryOrder=queueTimeDescending&api-version=7.1";
-                if (url != null)
+                if (continuationToken != null)
                 {
-                    pageUrl += "&continuationToken=" + Uri.EscapeDataString(url);
+                    pageUrl += "&continuationToken=" + Uri.EscapeDataString(continuationToken);
                 }
-                (ApiList<Build> page, url) = await client.GetAsync<ApiList<Build>>(pageUrl, ct);
+                (ApiList<Build> page, continuationToken) = await client.GetAsync<ApiList<Build>>(pageUrl, ct);
                 builds.AddRange(page.Value.Where(b => b.Definition != null));
                 // An empty page stops paging even when a continuation token came back.
-                url = page.Value.Count == 0 ? null : url;
+                continuationToken = page.Value.Count == 0 ? null : continuationToken;
             }
-            while (url != null);
+            while (continuationToken != null);
         }
         await LoadBuildTitlesAsync(builds, ct);
 
@@ -607,19 +606,19 @@ public sealed partial class DeploymentService
     public async Task<List<string>> GetPipelineNamesAsync(CancellationToken ct = default)
     {
         List<string> names = [];
-        string? url = null;
+        string? continuationToken = null;
         do
         {
             string pageUrl = ApiBase + "/build/definitions?queryOrder=definitionNameAscending&$top=1000&api-version=7.1";
-            if (url != null)
+            if (continuationToken != null)
             {
-                pageUrl += "&continuationToken=" + Uri.EscapeDataString(url);
+                pageUrl += "&continuationToken=" + Uri.EscapeDataString(continuationToken);
             }
-            (ApiList<BuildDefinitionRef> page, url) = await client.GetAsync<ApiList<BuildDefinitionRef>>(pageUrl, ct);
+            (ApiList<BuildDefinitionRef> page, continuationToken) = await client.GetAsync<ApiList<BuildDefinitionRef>>(pageUrl, ct);
             names.AddRange(page.Value.Select(d => d.Name));
-            url = page.Value.Count == 0 ? null : url;
+            continuationToken = page.Value.Count == 0 ? null : continuationToken;
         }
-        while (url != null);
+        while (continuationToken != null);
         // Duplicates differing only in casing are removed across pages.
         return names.Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase).ToList();
     }
