@@ -167,7 +167,7 @@ public sealed partial class DeploymentService
     /// Only the environment id decides the column. An id without a configured selection yields
     /// null, and Take drops the record.
     /// </summary>
-    private string? ResolveEnvironment(string stageName, int? environmentId = null) => (environmentId ?? null) is int environmentIdValue ? _environmentColumns.GetValueOrDefault(environmentIdValue) : null;
+    private string? ResolveEnvironment(string stageName, int? environmentId = null) => environmentId is int environmentIdValue ? _environmentColumns.GetValueOrDefault(environmentIdValue) : null;
 
     /// <summary>
     /// Reads the deployment history to feed the incremental <paramref name="cache" />: environments
@@ -512,7 +512,7 @@ public sealed partial class DeploymentService
                 string? value = build.TriggerInfo?.GetValueOrDefault(key);
                 // Keys are tried in order: pull request title first, then CI commit message, then
                 // TFVC message.
-                if (value != null && !String.IsNullOrWhiteSpace(value))
+                if (!string.IsNullOrWhiteSpace(value))
                 {
                     _buildTitles[build.Id] = FirstLine(value);
                     return;
@@ -545,7 +545,7 @@ public sealed partial class DeploymentService
         // Outcome for a build, which may
         // still be queued or running.
         StageStatus status = string.Equals(build.Status, "completed", StringComparison.OrdinalIgnoreCase) ? StatusFromResult(build.Result) : StageStatus.Busy;
-        LatestRun run = new()
+        return new LatestRun
         {
             EstimatedFinish = estimatedFinish,
             BuildNumber = build.BuildNumber ?? build.Id.ToString(),
@@ -565,7 +565,6 @@ public sealed partial class DeploymentService
                 _ => "not started / skipped"
             }
         };
-        return run;
     }
 
     /// <summary>
