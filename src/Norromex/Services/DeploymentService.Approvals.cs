@@ -80,7 +80,7 @@ public sealed partial class DeploymentService
                 Branch = ShortenBranch(build.SourceBranch),
                 BuildTitle = _buildTitles.GetValueOrDefault(build.Id) ?? "",
                 DeployedBy = build.RequestedFor?.DisplayName ?? "",
-                BuildUrl = $"{client.BaseUrl}/{ProjectSegment}/_build/results?buildId={build.Id}&view=results",
+                BuildUrl = BuildResultsUrl(build.Id),
                 TriggerReason = build.Reason ?? "",
                 Indicator = new StageIndicator { Environment = label, Status = StageStatus.AwaitingApproval }
             };

@@ -48,6 +48,7 @@ public sealed partial class DeploymentService
     // Project "My Project" -> "My%20Project"
     private string ProjectSegment => Uri.EscapeDataString(config.Project);
     private string ApiBase => $"{client.BaseUrl}/{ProjectSegment}/_apis";
+    private string BuildResultsUrl(int buildId) => $"{client.BaseUrl}/{ProjectSegment}/_build/results?buildId={buildId}&view=results";
 
     /// <summary>Loads one dashboard row per application, with a cell per configured environment.</summary>
     public async Task<List<DashboardRow>> LoadAsync(IProgress<string> progress, CancellationToken ct = default)
@@ -554,7 +555,7 @@ public sealed partial class DeploymentService
             TriggerReason = build.Reason ?? "",
             Branch = ShortenBranch(build.SourceBranch),
             QueuedAt = build.QueueTime,
-            Url = $"{client.BaseUrl}/{ProjectSegment}/_build/results?buildId={build.Id}&view=results",
+            Url = BuildResultsUrl(build.Id),
             Status = status,
             BusyOn = busyOn ?? status switch
             {
@@ -661,7 +662,7 @@ public sealed partial class DeploymentService
             BuildTitle = _buildTitles.GetValueOrDefault(buildId) ?? "",
             DeployedBy = cached?.Approver ?? build?.RequestedFor?.DisplayName ?? "?",
             TriggerReason = build?.Reason ?? "",
-            BuildUrl = $"{client.BaseUrl}/{ProjectSegment}/_build/results?buildId={buildId}&view=results",
+            BuildUrl = BuildResultsUrl(buildId),
             Indicator = new StageIndicator { Environment = env, Status = status },
             LastSuccessful = lastSuccessful
         };
