@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Norromex.Models;
 using Norromex.Services;
 
@@ -14,7 +13,7 @@ internal static class DeploymentHistory
         // URL path. The environment ID must be a positive integer.
         if (args is not { Length: 4 }
             || args[0] != "deployments"
-            || !Regex.IsMatch(args[1], "\\A[A-Za-z0-9][A-Za-z0-9-]*\\z")
+            || !Program.ValidOrganization(args[1])
             || string.IsNullOrWhiteSpace(args[2])
             || args[2] is "." or ".."
             || !int.TryParse(args[3], out var environmentId)

@@ -56,8 +56,8 @@ private static string[]? SplitPath(string path)
         && ValidOrganization(parts[0]) && parts[1] is not ("." or "..") ? parts : null;
 }
 
-/// <summary>Starts with a letter or digit and holds only letters, digits and hyphens, as DeploymentHistory checks.</summary>
-private static bool ValidOrganization(string organization) => Regex.IsMatch(organization, "\\A[A-Za-z0-9][A-Za-z0-9-]*\\z");
+/// <summary>Starts with a letter or digit and holds only letters, digits and hyphens.</summary>
+internal static bool ValidOrganization(string organization) => Regex.IsMatch(organization, "\\A[A-Za-z0-9][A-Za-z0-9-]*\\z");
 
 /// <summary>
 /// Runs a command with the PAT from NORROMEX_PAT. Errors end with a one-line message and exit 1,
